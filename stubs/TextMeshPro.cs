@@ -6,13 +6,11 @@ namespace TMPro
 {
     public enum FontStyles
     {
-        Normal = 0,
         Bold = 1
     }
 
     public enum TextAlignmentOptions
     {
-        Left,
         Center
     }
 
