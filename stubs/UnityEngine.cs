@@ -118,11 +118,8 @@ namespace UnityEngine
 
         private void SendActiveChange(bool active)
         {
-            foreach (Component component in _components.ToArray())
-            {
-                if (!active) Frames.Stop(component);
-                SendMessage(component, active ? "OnEnable" : "OnDisable");
-            }
+            if (!active) Frames.Stop(this);
+            SendToComponents(active ? "OnEnable" : "OnDisable");
             for (int i = 0; i < transform.childCount; i++)
             {
                 GameObject child = transform.GetChild(i).gameObject;
@@ -309,11 +306,11 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void Stop(Component owner)
+        internal static void Stop(GameObject go)
         {
             foreach (Coroutine coroutine in Running)
             {
-                if (coroutine.Owner == owner) coroutine.Done = true;
+                if (coroutine.Owner.gameObject == go) coroutine.Done = true;
             }
         }
 

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Lamb.UI;
 using TMPro;
 using UnityEngine;
