@@ -563,6 +563,10 @@ namespace COTLMultiplayerTarotAddon
                     // the original call had.
                     InventoryItem.Spawn(type, 1, position + offset, StartSpeed, result);
                 }
+                // The bonus is used up by this drop, so later tarot spawns in the window get no extras.
+                ClearPendingChestTarot(chestId);
+                ClearPendingChestTarotAny();
+                ClearRecentChestRewardState(chestId);
                 TarotAddonPlugin.Log.LogInfo("[TarotCard] Chest tarot multiplied: base drop + " + extras.ToString() + " extra.");
             }
             catch (Exception ex)
@@ -1149,6 +1153,7 @@ namespace COTLMultiplayerTarotAddon
             if (instance == null || string.IsNullOrEmpty(fieldName)) return false;
             try
             {
+                if (!Traverse.Create(instance).Field(fieldName).FieldExists()) return false;
                 Traverse.Create(instance).Field(fieldName).SetValue(value);
                 return true;
             }
@@ -1160,6 +1165,7 @@ namespace COTLMultiplayerTarotAddon
             if (instance == null || string.IsNullOrEmpty(propertyName)) return false;
             try
             {
+                if (!Traverse.Create(instance).Property(propertyName).PropertyExists()) return false;
                 Traverse.Create(instance).Property(propertyName).SetValue(value);
                 return true;
             }

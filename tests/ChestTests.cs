@@ -54,20 +54,20 @@ public sealed class ChestTests : World
         Seat(0, 1, 2);
         Interaction_Chest chest = OpenChest(InventoryItem.ITEM_TYPE.GOLD);
         Assert.Single(chest.Drops);
-        Assert.Equal(2, SpawnTarotAt(5f));
         Assert.Equal(1, SpawnTarotAt(7f));
+        Assert.Equal(2, SpawnTarotAt(5f));
     }
 
     [Fact]
-    public void TheBonusOutlivesTheChestInstanceForSixSecondsThenTheWindowsClose()
+    public void TheFallbackOutlivesTheChestInstanceForSixSecondsThenTheWindowsClose()
     {
         Seat(0, 1, 2);
-        Interaction_Chest chest = OpenChest(Tarot);
+        OpenChest(InventoryItem.ITEM_TYPE.GOLD);
         Interaction_Chest.Instance = null;
         Frames.Run(5f);
         Assert.Equal(2, SpawnTarotAt(0f));
-        Interaction_Chest.Instance = chest;
-        Frames.Run(6f);
+        OpenChest(InventoryItem.ITEM_TYPE.GOLD);
+        Frames.Run(9f);
         Assert.Equal(1, SpawnTarotAt(0f));
     }
 }
