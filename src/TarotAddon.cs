@@ -17,7 +17,7 @@ namespace COTLMultiplayerTarotAddon
     [BepInPlugin("com.zalvedex.tarotaddon", "COTL Multiplayer Tarot Addon 8P", "0.3.2")]
     public sealed class TarotAddonPlugin : BaseUnityPlugin
     {
-        internal static BepInEx.Logging.ManualLogSource Log;
+        internal static ManualLogSource Log;
         private Harmony _harmony;
 
         private void Awake()
@@ -177,10 +177,9 @@ namespace COTLMultiplayerTarotAddon
             // The banner shows one-based numbers, so playerID 0 shows as "PLAYER 1". With no owner
             // it falls back to player 1, and the color lookup below subtracts 1 again to index by
             // player ID.
-            int label = owner != null ? owner.playerID + 1 : 1;
-            _label.text = "PLAYER " + label + " - CHOOSE YOUR TAROT CARD";
-            Color playerColor = GetPlayerColor(label - 1);
-            _label.color = playerColor;
+            int playerNumber = owner != null ? owner.playerID + 1 : 1;
+            _label.text = "PLAYER " + playerNumber + " - CHOOSE YOUR TAROT CARD";
+            _label.color = GetPlayerColor(playerNumber - 1);
         }
 
         private static Color GetPlayerColor(int playerID)
