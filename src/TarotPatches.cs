@@ -669,7 +669,7 @@ namespace COTLMultiplayerTarotAddon
                 if (HasInputAssignedToSlot(slot)) inputCount++;
             }
 
-            int resolved = Mathf.Max(new int[] { playersCount, hierarchyCount, inputCount });
+            int resolved = Mathf.Max(playersCount, hierarchyCount, inputCount);
             if (resolved <= 0) resolved = 1;
             return Mathf.Clamp(resolved, 1, MaxPlayers);
         }
@@ -744,8 +744,7 @@ namespace COTLMultiplayerTarotAddon
         {
             while (SafeMoveNext(original))
             {
-                object current = original.Current;
-                yield return current;
+                yield return original.Current;
             }
 
             if (interaction == null) yield break;
@@ -810,8 +809,7 @@ namespace COTLMultiplayerTarotAddon
         {
             while (SafeMoveNext(original))
             {
-                object current = original.Current;
-                yield return current;
+                yield return original.Current;
             }
 
             if (shrine == null) yield break;
@@ -852,8 +850,7 @@ namespace COTLMultiplayerTarotAddon
 
                 // DrawCardRoutine is called through reflection and started as a new coroutine.
                 // OnInteract is not used here, unlike the tarot room chain.
-                var iterTraverse = Traverse.Create(shrine).Method("DrawCardRoutine", player);
-                IEnumerator routine = iterTraverse.GetValue() as IEnumerator;
+                IEnumerator routine = Traverse.Create(shrine).Method("DrawCardRoutine", player).GetValue() as IEnumerator;
                 if (routine == null)
                 {
                     TarotAddonPlugin.Log.LogWarning("[ShrineTarot] Failed to resolve DrawCardRoutine for P" + (player.playerID + 1).ToString() + ".");
