@@ -1150,8 +1150,9 @@ namespace COTLMultiplayerTarotAddon
             if (instance == null || string.IsNullOrEmpty(fieldName)) return false;
             try
             {
-                if (!Traverse.Create(instance).Field(fieldName).FieldExists()) return false;
-                Traverse.Create(instance).Field(fieldName).SetValue(value);
+                Traverse field = Traverse.Create(instance).Field(fieldName);
+                if (!field.FieldExists()) return false;
+                field.SetValue(value);
                 return true;
             }
             catch { return false; }
@@ -1162,8 +1163,9 @@ namespace COTLMultiplayerTarotAddon
             if (instance == null || string.IsNullOrEmpty(propertyName)) return false;
             try
             {
-                if (!Traverse.Create(instance).Property(propertyName).PropertyExists()) return false;
-                Traverse.Create(instance).Property(propertyName).SetValue(value);
+                Traverse property = Traverse.Create(instance).Property(propertyName);
+                if (!property.PropertyExists()) return false;
+                property.SetValue(value);
                 return true;
             }
             catch { return false; }
